@@ -44,7 +44,7 @@ namespace CsMapEditor
             LastCheck = ToLong(Get(ini, "lastcheck"));
             Machine = MachineCode();
             // The cached login counts only when its sign fits this machine and it has not expired.
-            Licensed = sign != "" && sign == Sign() && Exp > NowUnix();
+            Licensed = sign != "" && sign == Sign(Uid, UserName, Token, Exp, VipExp, BoxExp) && Exp > NowUnix();
         }
 
         public static void Save()
@@ -83,7 +83,7 @@ namespace CsMapEditor
         {
             long now = NowUnix();
             if (Token == "") { Licensed = false; return LastMsg = "尚未登录论坛 VIP 账号"; }
-            if (Exp <= now) { Licensed = false; return LastMsg = "VIP 授权已于 " + When(Exp) + " 到期"; }
+            if (Exp <= now) { Licensed = false; return LastMsg = Expired(); }
             if (Licensed && now - LastCheck < 3600) return LastMsg = "";
             Dictionary<string, string> reply;
             try { reply = Request("check", "token", Token); }
@@ -98,8 +98,10 @@ namespace CsMapEditor
             else { Licensed = false; Token = ""; }
             Save();
             if (err != "") return LastMsg = err;
-            return LastMsg = Licensed ? "" : "VIP 授权已于 " + When(Exp) + " 到期";
+            return LastMsg = Licensed ? "" : Expired();
         }
+
+        static string Expired() { return "VIP 授权已于 " + When(Exp) + " 到期"; }
 
         // login / redeem / ticket 共用：成功返回 ""，否则返回原因并留在 LastMsg
         static string Call(string act, params string[] fields)
@@ -133,11 +135,6 @@ namespace CsMapEditor
             Uid = Get(d, "uid"); UserName = Get(d, "user"); Token = Get(d, "token");
             Exp = ToLong(Get(d, "exp")); VipExp = ToLong(Get(d, "vipexp")); BoxExp = ToLong(Get(d, "boxexp"));
             sign = Get(d, "sign");
-        }
-
-        static string Sign()
-        {
-            return Sign(Uid, UserName, Token, Exp, VipExp, BoxExp);
         }
 
         // HMAC-SHA256(Secret, uid|user|token|exp|vipexp|boxexp|machine)，小写十六进制
