@@ -89,7 +89,7 @@ namespace CsMapEditor.Tests
             using (Process p = Exe.Start(Exe.Picture(300, 200), "--zoom", "5", "--probe", probe))
             {
                 string text = "";
-                for (int i = 0; i < 100 && !text.Contains("zoom=100"); i++)
+                for (int i = 0; i < 100 && !text.Contains(" lastClip="); i++)
                 {
                     Thread.Sleep(100);
                     try { text = File.ReadAllText(probe); } catch (IOException) { }
