@@ -67,26 +67,17 @@ namespace CsMapEditor.Tests
             using (var f = new LoginForm())
             {
                 f.Show();
-                Button ok = All(f).OfType<Button>().First(b => b.Text == "登录");
+                Button ok = Exe.All(f).OfType<Button>().First(b => b.Text == "登录");
                 ok.PerformClick();
-                Assert.Contains(All(f).OfType<Label>(), l => l.Text == "请填写论坛账号和密码");
+                Assert.Contains(Exe.All(f).OfType<Label>(), l => l.Text == "请填写论坛账号和密码");
 
-                TextBox[] boxes = All(f).OfType<TextBox>().ToArray();
+                TextBox[] boxes = Exe.All(f).OfType<TextBox>().ToArray();
                 boxes[0].Text = "someone";
                 boxes[1].Text = "pw";
                 ok.PerformClick();
-                Assert.Contains(All(f).OfType<Label>(), l => l.Text == StandIn.Refusal);
+                Assert.Contains(Exe.All(f).OfType<Label>(), l => l.Text == StandIn.Refusal);
                 Assert.True(f.Visible);
                 Assert.Equal(DialogResult.None, f.DialogResult);
-            }
-        }
-
-        internal static System.Collections.Generic.IEnumerable<Control> All(Control c)
-        {
-            foreach (Control child in c.Controls)
-            {
-                yield return child;
-                foreach (Control d in All(child)) yield return d;
             }
         }
     }

@@ -82,6 +82,16 @@ namespace CsMapEditor.Tests
             return b;
         }
 
+        /// <summary>Every control on a window, nested ones included.</summary>
+        public static System.Collections.Generic.IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control c)
+        {
+            foreach (System.Windows.Forms.Control child in c.Controls)
+            {
+                yield return child;
+                foreach (System.Windows.Forms.Control d in All(child)) yield return d;
+            }
+        }
+
         public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);

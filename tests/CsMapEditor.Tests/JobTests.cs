@@ -106,7 +106,7 @@ namespace CsMapEditor.Tests
             using (var f = new MapForm(Exe.Picture(1000, 700), true))
             {
                 // The 3x3 brush at block (6,10) keeps columns 6 and 7 and row 10 of an 8x11 grid.
-                string stat = AuthTests.All(f).OfType<Label>().First(l => l.Text.Contains("已放瓦片")).Text;
+                string stat = Exe.All(f).OfType<Label>().First(l => l.Text.Contains("已放瓦片")).Text;
                 Assert.Contains("已放瓦片: 1", stat);
                 Assert.Contains("障碍: 2\u3000", stat);
             }
