@@ -479,7 +479,9 @@ namespace CsMapEditor
         {
             if (suppressZoom) return;
             if (image == null) return;
-            double nz = ZoomStops[cboZoom.SelectedIndex];
+            // After a wheel zoom to a value between stops nothing is selected, and the current
+            // zoom is kept.
+            double nz = cboZoom.SelectedIndex >= 0 ? ZoomStops[cboZoom.SelectedIndex] : zoom;
             // 切 5%～100% 也是绕当前画面中心缩放，右边看不到的区域不会冒出来
             int cx = -canvasHost.AutoScrollPosition.X + canvasHost.ClientSize.Width / 2;
             int cy = -canvasHost.AutoScrollPosition.Y + canvasHost.ClientSize.Height / 2;
@@ -574,7 +576,8 @@ namespace CsMapEditor
                 Point p = canvas.PointToClient(new Point(sx, sy));
                 // Returning without calling base keeps the host panel from also scrolling on the
                 // same message.
-                if (p.X >= 0 && p.Y >= 0 && p.X < canvas.Width && p.Y < canvas.Height)
+                if (p.X >= 0 && p.Y >= 0 && p.X < canvas.Width && p.Y < canvas.Height
+                    && canvasHost.ClientRectangle.Contains(canvasHost.PointToClient(new Point(sx, sy))))
                 {
                     var me = new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, delta);
                     OnCanvasWheel(this, me); return;
@@ -1196,7 +1199,8 @@ namespace CsMapEditor
                     redoStack[i].Clear();
                 }
                 lblImgSize.Text = "图片: " + image.Width + "x" + image.Height;
-                // Resizes the canvas and scroll for the new image at the selected stop.
+                // Resizes the canvas and scroll for the new image at the selected stop, or at the
+                // current zoom when none is selected.
                 ApplyZoom();
                 RefreshThumb();
                 UpdateStats();
@@ -1736,9 +1740,10 @@ namespace CsMapEditor
                 // signed delta.
                 int delta = unchecked((short)((long)m.WParam >> 16));
                 Point p = form.canvas.PointToClient(new Point(sx, sy));
-                // This hit-tests in canvas client space, the full zoomed image, not just the part
-                // visible in the host.
+                // The point must be on the canvas and in the host's visible area, since the zoomed
+                // canvas runs on under the toolbar and the right panel.
                 if (p.X < 0 || p.Y < 0 || p.X >= form.canvas.Width || p.Y >= form.canvas.Height) return false;
+                if (!form.canvasHost.ClientRectangle.Contains(form.canvasHost.PointToClient(new Point(sx, sy)))) return false;
                 form.OnCanvasWheel(form, new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, delta));
                 return true;
             }

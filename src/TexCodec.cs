@@ -451,7 +451,7 @@ namespace CsMapEditor
                 if (sx + sw > src.Width) sw = src.Width - sx;
                 if (sy + sh > src.Height) sh = src.Height - sy;
                 if (sw > 0 && sh > 0)
-                    g.DrawImage(src, new Rectangle(0, 0, sw, sh),
+                    g.DrawImage(src, new Rectangle(sx - x, sy - y, sw, sh),
                         new Rectangle(sx, sy, sw, sh), GraphicsUnit.Pixel);
             }
             return dst;

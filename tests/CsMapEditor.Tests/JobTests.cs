@@ -111,5 +111,25 @@ namespace CsMapEditor.Tests
                 Assert.Contains("障碍: 2\u3000", stat);
             }
         }
+
+        [Fact]
+        public void OpeningAnotherPictureAfterAWheelZoomLoadsIt()
+        {
+            using (var f = new MapForm(Exe.Picture(1000, 700), true))
+            {
+                // A failed load shows a message box; closing it lets the test see the failure.
+                var closer = new System.Windows.Forms.Timer { Interval = 200 };
+                closer.Tick += delegate { foreach (Form o in Application.OpenForms.Cast<Form>().Where(o => o != f).ToList()) o.Close(); };
+                closer.Start();
+                f.ZoomAtPoint(10, 10, 1.25);
+                // Windows leaves no stop selected once the box shows 62%; Mono keeps the old one.
+                Exe.All(f).OfType<ComboBox>().Single(c => c.Items.Contains("100%")).SelectedIndex = -1;
+                bool loaded = f.LoadImage(Exe.Picture(300, 200));
+                closer.Dispose();
+                Assert.True(loaded);
+                Assert.Contains("已放瓦片: 0", Exe.All(f).OfType<Label>().First(l => l.Text.Contains("已放瓦片")).Text);
+                Assert.Equal(new Size(188, 125), Exe.All(f).OfType<MapCanvas>().Single().Size);
+            }
+        }
     }
 }

@@ -41,6 +41,18 @@ namespace CsMapEditor.Tests
             Assert.Throws<InvalidDataException>(() => TexCodec.Decode(longer, out w, out h));
         }
 
+        [Fact]
+        public void CropPastTheLeftAndTopBorderKeepsThePictureInPlace()
+        {
+            using (Bitmap src = Exe.Gradient(8, 8))
+            using (Bitmap cell = TexCodec.Crop(src, -2, -3, 4, 4))
+            {
+                Assert.Equal(0, cell.GetPixel(1, 1).A);
+                Assert.Equal(src.GetPixel(0, 0), cell.GetPixel(2, 3));
+                Assert.Equal(src.GetPixel(1, 0), cell.GetPixel(3, 3));
+            }
+        }
+
         static long Key(int cx, int cy) { return ((long)cy << 32) | (uint)cx; }
 
         [Fact]
