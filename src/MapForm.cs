@@ -106,8 +106,8 @@ namespace CsMapEditor
             // Wheel messages are caught before dispatch so the AutoScroll panel cannot use them
             // for scrolling.
             Application.AddMessageFilter(wheelFilter);
-            // Remove the global filter when the form closes
-            FormClosed += delegate { Application.RemoveMessageFilter(wheelFilter); };
+            // Remove the global filter and the probe timer when the form closes
+            FormClosed += delegate { Application.RemoveMessageFilter(wheelFilter); ProbeFile = null; };
 
             // The image loads only after all controls and the zoom timer exist, because LoadImage
             // updates labels and the canvas.
@@ -385,11 +385,13 @@ namespace CsMapEditor
         bool authInited = false;
         public static bool SuppressAuth = false; // 供验收脚本自动化使用
         // 调试探针：把鼠标滚轮缩放时的状态实时写到这个文件，供验收脚本读
-        public string ProbeFile { get { return probeFileField; } set { probeFileField = value; if (value != null) { System.Windows.Forms.Timer pt = new System.Windows.Forms.Timer(); pt.Interval = 1000; pt.Tick += delegate { WriteProbe("tick"); }; pt.Start(); } } }
+        public string ProbeFile { get { return probeFileField; } set { probeFileField = value; if (probeTimer != null) probeTimer.Dispose(); probeTimer = null; if (value != null) { System.Windows.Forms.Timer pt = probeTimer = new System.Windows.Forms.Timer(); pt.Interval = 1000; pt.Tick += delegate { WriteProbe("tick"); }; pt.Start(); } } }
         /// <summary>
-        /// Each non-null assignment to ProbeFile starts a 1 s timer that rewrites the probe file.
+        /// Each assignment to ProbeFile disposes the previous timer, and a non-null one starts a 1 s
+        /// timer that rewrites the probe file.
         /// </summary>
         string probeFileField;
+        System.Windows.Forms.Timer probeTimer;
         public int paintCount = 0;
         public int lastClipW, lastClipH;
         public double paintTotalMs;
@@ -1237,7 +1239,9 @@ namespace CsMapEditor
             if (image == null) { MessageBox.Show("请先载入背景图。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             // 弹框选 NMP 还是 GMP，确定才保存
             var fd = new FormatDlg();
-            if (fd.ShowDialog(this) != DialogResult.OK) return;
+            DialogResult fdr = fd.ShowDialog(this);
+            fd.Dispose();
+            if (fdr != DialogResult.OK) return;
             // Choice 1 is GMP; anything else saves as NMP.
             bool gmp = (fd.Choice == 1);
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "酷客地图", "生成结果");

@@ -224,9 +224,9 @@ namespace CsMapEditor
                 if (args[i] == "--demo") demo = true;
                 else if (args[i] == "--probe" && i + 1 < args.Length) probeFile = args[++i];
                 else if (args[i] == "--brush" && i + 1 < args.Length) demoId = int.Parse(args[++i], CultureInfo.InvariantCulture);
-                else if (args[i].StartsWith("--brush")) demoId = int.Parse(args[i].Substring(7), CultureInfo.InvariantCulture);
+                else if (args[i].StartsWith("--brush") && args[i].Length > 7) demoId = int.Parse(args[i].Substring(7), CultureInfo.InvariantCulture);
                 else if (args[i] == "--zoom" && i + 1 < args.Length) zoomIdx = int.Parse(args[++i], CultureInfo.InvariantCulture);
-                else if (args[i].StartsWith("--zoom")) zoomIdx = int.Parse(args[i].Substring(6), CultureInfo.InvariantCulture);
+                else if (args[i].StartsWith("--zoom") && args[i].Length > 6) zoomIdx = int.Parse(args[i].Substring(6), CultureInfo.InvariantCulture);
                 else if (!args[i].StartsWith("--")) path = args[i];
             }
             MapForm form = new MapForm(path, demo);

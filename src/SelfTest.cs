@@ -182,8 +182,8 @@ namespace CsMapEditor
         public static int Dump(string texPath, string pngPath)
         {
             int w, h;
-            Bitmap bmp = TexCodec.Decode(File.ReadAllBytes(texPath), out w, out h);
-            bmp.Save(pngPath, ImageFormat.Png);
+            using (Bitmap bmp = TexCodec.Decode(File.ReadAllBytes(texPath), out w, out h))
+                bmp.Save(pngPath, ImageFormat.Png);
             Console.WriteLine(texPath + " -> " + pngPath + " (" + w + "×" + h + ")");
             return 0;
         }

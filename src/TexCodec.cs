@@ -206,7 +206,7 @@ namespace CsMapEditor
             {
                 // On ties the earliest pixel is kept, because only a strictly larger or smaller
                 // value replaces the pick.
-                int lum = (B[i] * 299 + G[i] * 587 + R[i] * 114) / 1000;
+                int lum = (R[i] * 299 + G[i] * 587 + B[i] * 114) / 1000;
                 if (lum > lumMax) { lumMax = lum; bright = i; }
                 if (lum < lumMin) { lumMin = lum; dark = i; }
             }
