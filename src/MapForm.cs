@@ -465,7 +465,7 @@ namespace CsMapEditor
 
             // 窗口变大/变小时跟着重算缩略图的黄框
             canvasHost.Resize += delegate { RefreshThumb(); };
-       }
+        }
 
         void BuildStatus()
         {
@@ -550,14 +550,14 @@ namespace CsMapEditor
             // two are inverses), whatever the notch size.
             if (image == null) return;
             // 正常滚轮缩放（每下乘 1.25）
-                ZoomAtPoint(e.X, e.Y, e.Delta > 0 ? 1.25 : 0.8);
-                // 缩放后光标下换了格子，同步预览框 + 世界坐标
-                int bx2, by2; ScreenToBlock(e.X, e.Y, out bx2, out by2);
-                // After the zoom, a different cell sits under the cursor, so the hover preview and
-                // world label are re-targeted here.
-                hoverBx = bx2; hoverBy = by2;
-                lblWorld.Text = "世界坐标: (" + bx2 + ", " + by2 + ")";
-                statusLabel.Text = "缩放 " + (int)Math.Round(zoom * 100.0) + "%（滚轮可继续缩放）";
+            ZoomAtPoint(e.X, e.Y, e.Delta > 0 ? 1.25 : 0.8);
+            // 缩放后光标下换了格子，同步预览框 + 世界坐标
+            int bx2, by2; ScreenToBlock(e.X, e.Y, out bx2, out by2);
+            // After the zoom, a different cell sits under the cursor, so the hover preview and
+            // world label are re-targeted here.
+            hoverBx = bx2; hoverBy = by2;
+            lblWorld.Text = "世界坐标: (" + bx2 + ", " + by2 + ")";
+            statusLabel.Text = "缩放 " + (int)Math.Round(zoom * 100.0) + "%（滚轮可继续缩放）";
             WriteProbe("wheel");
         }
 
@@ -1137,14 +1137,15 @@ namespace CsMapEditor
                 // tile row; those points are ignored.
                 if (tx2 < Cols && ty2 < Rows)
                 {
-                   dirty = new Rectangle((int)(tx2 * TilePxX), (int)(ty2 * TilePxY), (int)TilePxX + 2, (int)TilePxY + 2);
+                    dirty = new Rectangle((int)(tx2 * TilePxX), (int)(ty2 * TilePxY), (int)TilePxX + 2, (int)TilePxY + 2);
                     long ptk = Key(tx2, ty2);
-                   // Painting never overwrites a placed tile; it has to be erased first to get a
-                   // new ID.
-                   if (erasing) st.Tiles.Remove(ptk);
+                    // Painting never overwrites a placed tile; it has to be erased first to get a
+                    // new ID.
+                    if (erasing) st.Tiles.Remove(ptk);
                     else if (!st.Tiles.ContainsKey(ptk))
                     {
-                        int id = NextTileId(TileBase);                        st.Tiles[ptk] = id;
+                        int id = NextTileId(TileBase);
+                        st.Tiles[ptk] = id;
                         // With auto-increment on, the base moves past the ID just used. NextTileId
                         // still skips x00 values on the next placement.
                         if (chkAuto.Checked) txtTile.Text = (id + 1).ToString(CultureInfo.InvariantCulture);
