@@ -564,9 +564,9 @@ namespace CsMapEditor
         // 消息层拦截：窗体收到的 WM_MOUSEWHEEL 落在画布上时也走滚轮缩放
         protected override void WndProc(ref Message m)
         {
-            // 0x020A is WM_MOUSEWHEEL. This path only sees wheel messages that WheelFilter did not
-            // already consume and that were sent to the form itself.
-            if (m.Msg == 0x020A && image != null && canvas != null && canvasHost != null)
+            // This path only sees wheel messages that WheelFilter did not already consume and that
+            // were sent to the form itself.
+            if (m.Msg == WheelFilter.WM_MOUSEWHEEL && image != null && canvas != null && canvasHost != null)
             {
                 long lp = (long)m.LParam;
                 // lParam holds screen coordinates as signed 16-bit values. The short cast keeps
@@ -887,7 +887,7 @@ namespace CsMapEditor
                 return new Rectangle((int)(bx * pw), (int)(by * ph), (int)((ex - bx) * pw), (int)((ey - by) * ph));
             }
             // 瓦片笔：把扁格落到同一行的 128 格子里预览
-            int rowsPerBlock = 128 / BlockH;
+            int rowsPerBlock = ch / BlockH;
             // The tile preview maps block row by to tile row by/2. For example, block row 5 gives
             // tile row 2.
             int tile_y = by / (rowsPerBlock < 1 ? 1 : rowsPerBlock);
@@ -1127,7 +1127,7 @@ namespace CsMapEditor
             {
                 // 瓦片笔：自动把扁格标注落在正确的 128x128 瓦片格子里
                 // 扁格和瓦片格一一对应：扁格 (bx, by) 在第几行就对应第几个 y
-                int rowsPerBlock = 128 / BlockH;  // 128 / 64 = 2：两个扁格对一个瓦片行
+                int rowsPerBlock = ch / BlockH;  // 128 / 64 = 2：两个扁格对一个瓦片行
                 // Block columns and tile columns are both 128 wide, so the column carries over
                 // unchanged.
                 int tx2 = bx;
@@ -1533,7 +1533,7 @@ namespace CsMapEditor
                 int wparam = 120 << 16;
                 // Screen x in the low word, y in the high word, as in a real WM_MOUSEWHEEL.
                 int lparam = ((canvasScreen.Y & 0xffff) << 16) | (canvasScreen.X & 0xffff);
-                PostMessage(canvas.Handle, 0x020A, (IntPtr)wparam, (IntPtr)lparam);
+                PostMessage(canvas.Handle, WheelFilter.WM_MOUSEWHEEL, (IntPtr)wparam, (IntPtr)lparam);
                 // Waits up to 12 × 40 ms for the posted message to be handled and the canvas to
                 // change width.
                 for (int t2 = 0; t2 < 12 && canvas.Width == zcw5; t2++) { Application.DoEvents(); System.Threading.Thread.Sleep(40); }
@@ -1724,7 +1724,7 @@ namespace CsMapEditor
         // 全局滚轮过滤：鼠标在画布上时，滚轮一律交给画布缩放，不让面板拿去滚动
         class WheelFilter : IMessageFilter
         {
-            const int WM_MOUSEWHEEL = 0x020A;
+            internal const int WM_MOUSEWHEEL = 0x020A;
             readonly MapForm form;
 
             public WheelFilter(MapForm f) { form = f; }

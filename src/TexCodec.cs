@@ -87,7 +87,7 @@ namespace CsMapEditor
 
             // DeflateStream takes raw deflate, so reading starts past the 2-byte zlib header. The
             // Adler-32 trailer lies after the last deflate block and is not decoded as pixel data.
-            byte[] raw = Inflate(buf, 0x3E, zLen - 2);
+            byte[] raw = Inflate(buf, HeaderSize + 2, zLen - 2);
             // The Bitmap constructor throws if the header gives a width or height of zero.
             var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
             FillFromBlocks(bmp, raw);
