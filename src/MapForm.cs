@@ -256,8 +256,7 @@ namespace CsMapEditor
         {
             var panel = new Panel { Dock = DockStyle.Right, Width = 208, BackColor = Color.FromArgb(240, 240, 240) };
             Controls.Add(panel);
-            var lbl = MakeLabel("工具栏:", 8, 6, 190);
-            panel.Controls.Add(lbl);
+            panel.Controls.Add(MakeLabel("工具栏:", 8, 6, 190));
 
             thumb = new ThumbBox();
             thumb.Owner = this;
@@ -503,8 +502,8 @@ namespace CsMapEditor
             // canvasX/canvasY are canvas client coordinates, so they already include the scroll
             // offset. Example: at zoom 0.5, scroll 100 and canvasX 400, zooming to 1.0 gives
             // wx=800, newSx=400 and scroll 500. The point stays 300 px from the host's left edge.
-            double wx = (canvasX) / zoom;
-            double wy = (canvasY) / zoom;
+            double wx = canvasX / zoom;
+            double wy = canvasY / zoom;
             zoom = nz;
             // 画布永远刚好等于图片放大后的大小，任何缩放比例都塞得下
             canvas.Size = new Size((int)Math.Round(image.Width * zoom), (int)Math.Round(image.Height * zoom));
@@ -581,8 +580,7 @@ namespace CsMapEditor
                 if (p.X >= 0 && p.Y >= 0 && p.X < canvas.Width && p.Y < canvas.Height
                     && canvasHost.ClientRectangle.Contains(canvasHost.PointToClient(new Point(sx, sy))))
                 {
-                    var me = new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, delta);
-                    OnCanvasWheel(this, me); return;
+                    OnCanvasWheel(this, new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, delta)); return;
                 }
             }
             base.WndProc(ref m);
@@ -1770,8 +1768,7 @@ namespace CsMapEditor
                 StartPosition = FormStartPosition.CenterParent;
                 Font = new Font("Microsoft YaHei", 9);
 
-                var lbl = new Label { Text = "请选择保存格式：", Location = new Point(16, 14), AutoSize = true };
-                Controls.Add(lbl);
+                Controls.Add(new Label { Text = "请选择保存格式：", Location = new Point(16, 14), AutoSize = true });
                 r1 = new RadioButton { Text = "NMP", Location = new Point(60, 46), Size = new Size(80, 22), Checked = true };
                 Controls.Add(r1);
                 r2 = new RadioButton { Text = "GMP", Location = new Point(148, 46), Size = new Size(80, 22) };
@@ -1786,9 +1783,8 @@ namespace CsMapEditor
                 };
                 Controls.Add(ok);
                 // The Cancel button's DialogResult closes the dialog without setting Choice.
-                var cancel = new Button { Text = "取消", Location = new Point(172, 96), Size = new Size(72, 26),
-                    FlatStyle = FlatStyle.System, DialogResult = DialogResult.Cancel };
-                Controls.Add(cancel);
+                Controls.Add(new Button { Text = "取消", Location = new Point(172, 96), Size = new Size(72, 26),
+                    FlatStyle = FlatStyle.System, DialogResult = DialogResult.Cancel });
             }
         }
     }
