@@ -66,15 +66,15 @@ namespace CsMapEditor
                         byte[] data = TexCodec.Encode(tile);
                         string fp = Path.Combine(folder, id.ToString(CultureInfo.InvariantCulture) + ".tex");
                         File.WriteAllBytes(fp, data);
-                        int w0, h0;
-                        Bitmap back = TexCodec.Decode(data, out w0, out h0);
+                        int w, h;
+                        Bitmap back = TexCodec.Decode(data, out w, out h);
                         double psnr = SelfTest.Psnr(tile, back);
                         back.Dispose();
                         // A tile fails the read-back check if the decoded size differs from cw x
                         // ch or its PSNR is under 28 dB.
-                        if (w0 != cw || h0 != ch || psnr < 28) selfTestFail++;
+                        if (w != cw || h != ch || psnr < 28) selfTestFail++;
                         if (psnr < worstPsnr) worstPsnr = psnr;
-                        map.AppendLine(col + "," + row + "," + id + "," + rel + ".tex," + w0 + "," + h0 + "," + data.Length + "," + psnr.ToString("F2"));
+                        map.AppendLine(col + "," + row + "," + id + "," + rel + ".tex," + w + "," + h + "," + data.Length + "," + psnr.ToString("F2"));
                     }
                     if (writePng)
                     {

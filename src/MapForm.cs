@@ -551,11 +551,11 @@ namespace CsMapEditor
             // 正常滚轮缩放（每下乘 1.25）
             ZoomAtPoint(e.X, e.Y, e.Delta > 0 ? 1.25 : 0.8);
             // 缩放后光标下换了格子，同步预览框 + 世界坐标
-            int bx2, by2; ScreenToBlock(e.X, e.Y, out bx2, out by2);
+            int bx, by; ScreenToBlock(e.X, e.Y, out bx, out by);
             // After the zoom, a different cell sits under the cursor, so the hover preview and
             // world label are re-targeted here.
-            hoverBx = bx2; hoverBy = by2;
-            lblWorld.Text = "世界坐标: (" + bx2 + ", " + by2 + ")";
+            hoverBx = bx; hoverBy = by;
+            lblWorld.Text = "世界坐标: (" + bx + ", " + by + ")";
             statusLabel.Text = "缩放 " + (int)Math.Round(zoom * 100.0) + "%（滚轮可继续缩放）";
             WriteProbe("wheel");
         }
@@ -729,8 +729,8 @@ namespace CsMapEditor
                         if ((kv.Value & 1) == 0) continue;
                         int bx = (int)(kv.Key & 0xffffffff), by = (int)(kv.Key >> 32);
                         // The extra pixel keeps cells that scale below one pixel visible.
-                        var rp2 = new RectangleF(bx * BlockW * bwF, by * BlockH * bhF, BlockW * bwF + 1, BlockH * bhF + 1);
-                        g.FillRectangle(red, rp2);
+                        var rp = new RectangleF(bx * BlockW * bwF, by * BlockH * bhF, BlockW * bwF + 1, BlockH * bhF + 1);
+                        g.FillRectangle(red, rp);
                     }
                 }
             }
@@ -803,10 +803,10 @@ namespace CsMapEditor
                         using (var bg = new SolidBrush(Color.FromArgb(115, 216, 78, 78)))
                             g.FillRectangle(bg, rp);
                     if ((kv.Value & 2) != 0 && chkMask.Checked)
-                        using (var bh2 = new System.Drawing.Drawing2D.HatchBrush(
+                        using (var hatch = new System.Drawing.Drawing2D.HatchBrush(
                             System.Drawing.Drawing2D.HatchStyle.DiagonalCross,
                             Color.FromArgb(200, 70, 140, 240), Color.Transparent))
-                            g.FillRectangle(bh2, rp);
+                            g.FillRectangle(hatch, rp);
                 }
             }
 
@@ -843,15 +843,15 @@ namespace CsMapEditor
                     {
                         // A 1 px margin keeps lines on the edge of the repaint area from being
                         // lost.
-                        int px2 = (int)(i * pw);
-                        if (px2 < roi.Left - 1 || px2 > roi.Right + 1) continue;
-                        g.DrawLine(pen, px2, roi.Top, px2, roi.Bottom);
+                        int px = (int)(i * pw);
+                        if (px < roi.Left - 1 || px > roi.Right + 1) continue;
+                        g.DrawLine(pen, px, roi.Top, px, roi.Bottom);
                     }
                     for (int j = 0; j <= BlockRows; j++)
                     {
-                        int py2 = (int)(j * ph);
-                        if (py2 < roi.Top - 1 || py2 > roi.Bottom + 1) continue;
-                        g.DrawLine(pen, roi.Left, py2, roi.Right, py2);
+                        int py = (int)(j * ph);
+                        if (py < roi.Top - 1 || py > roi.Bottom + 1) continue;
+                        g.DrawLine(pen, roi.Left, py, roi.Right, py);
                     }
                 }
             }
@@ -1107,18 +1107,18 @@ namespace CsMapEditor
                 for (int i = 0; i < size; i++)
                     for (int j = 0; j < size; j++)
                     {
-                        int cx2 = bx + j, cy2 = by + i;
-                        if (cx2 >= BlockCols || cy2 >= BlockRows) continue;
-                        long k2 = Key(cx2, cy2);
+                        int cx = bx + j, cy = by + i;
+                        if (cx >= BlockCols || cy >= BlockRows) continue;
+                        long k = Key(cx, cy);
                         // Only non-zero flag bytes are stored, so a missing key means flags 0.
-                        byte oldFlags = st.Blocks.ContainsKey(k2) ? st.Blocks[k2] : (byte)0;
+                        byte oldFlags = st.Blocks.ContainsKey(k) ? st.Blocks[k] : (byte)0;
                         // Erasing clears only the blocking bit; a mask bit on the same cell
                         // survives.
                         byte newFlags = erasing ? (byte)(oldFlags & ~1) : (byte)(oldFlags | 1);
                         // Entries that drop to 0 are removed, so Blocks holds only cells with a
                         // flag set and the counts stay right.
-                        if (newFlags == 0) st.Blocks.Remove(k2);
-                        else st.Blocks[k2] = newFlags;
+                        if (newFlags == 0) st.Blocks.Remove(k);
+                        else st.Blocks[k] = newFlags;
                     }
             }
             else
@@ -1128,15 +1128,15 @@ namespace CsMapEditor
                 int rowsPerBlock = ch / BlockH;  // 128 / 64 = 2：两个扁格对一个瓦片行
                 // Block columns and tile columns are both 128 wide, so the column carries over
                 // unchanged.
-                int tx2 = bx;
+                int tx = bx;
                 // Two 64-high block rows make one 128-high tile row.
-                int ty2 = by / (rowsPerBlock < 1 ? 1 : rowsPerBlock);
+                int ty = by / (rowsPerBlock < 1 ? 1 : rowsPerBlock);
                 // Images whose height is not a multiple of 128 can give a block row past the last
                 // tile row; those points are ignored.
-                if (tx2 < Cols && ty2 < Rows)
+                if (tx < Cols && ty < Rows)
                 {
-                    dirty = new Rectangle((int)(tx2 * TilePxX), (int)(ty2 * TilePxY), (int)TilePxX + 2, (int)TilePxY + 2);
-                    long ptk = Key(tx2, ty2);
+                    dirty = new Rectangle((int)(tx * TilePxX), (int)(ty * TilePxY), (int)TilePxX + 2, (int)TilePxY + 2);
+                    long ptk = Key(tx, ty);
                     // Painting never overwrites a placed tile; it has to be erased first to get a
                     // new ID.
                     if (erasing) st.Tiles.Remove(ptk);
@@ -1525,7 +1525,7 @@ namespace CsMapEditor
                     + hasRoom + "）");
                 if (!sizeOk || !anchorOk) { fails++; lines.AppendLine("   [FAIL] 滚轮缩放不对"); }
                 // 正常滚轮消息：投到画布句柄，也要能一路传到 DrawCanvas 刷新
-                int zcw5 = canvas.Width;
+                int cwBeforePost = canvas.Width;
                 var canvasScreen = canvas.PointToScreen(new Point(300, 200));
                 // One notch forward (+120) in the high word of wParam.
                 int wparam = 120 << 16;
@@ -1534,9 +1534,9 @@ namespace CsMapEditor
                 PostMessage(canvas.Handle, WheelFilter.WM_MOUSEWHEEL, (IntPtr)wparam, (IntPtr)lparam);
                 // Waits up to 12 × 40 ms for the posted message to be handled and the canvas to
                 // change width.
-                for (int t2 = 0; t2 < 12 && canvas.Width == zcw5; t2++) { Application.DoEvents(); System.Threading.Thread.Sleep(40); }
-                bool realOk = Math.Abs(canvas.Width - (int)Math.Round(zcw5 * 1.25)) <= 2;
-                lines.AppendLine("6d) 真实滚轮消息（投给画布句柄）：画布 " + zcw5 + " → " + canvas.Width
+                for (int t2 = 0; t2 < 12 && canvas.Width == cwBeforePost; t2++) { Application.DoEvents(); System.Threading.Thread.Sleep(40); }
+                bool realOk = Math.Abs(canvas.Width - (int)Math.Round(cwBeforePost * 1.25)) <= 2;
+                lines.AppendLine("6d) 真实滚轮消息（投给画布句柄）：画布 " + cwBeforePost + " → " + canvas.Width
                     + "，缩放 " + (int)Math.Round(zoom * 100) + "%");
                 if (!realOk) { fails++; lines.AppendLine("   [FAIL] 滚轮消息没触发缩放（被面板拿去滚画面了）"); }
 

@@ -80,19 +80,19 @@ namespace CsMapEditor
             if (args.Length > 0 && args[0] == "--nmp")
             {
                 // 自检用：<宽> <高> <输出.nmp>
-                int w0 = int.Parse(args[1], CultureInfo.InvariantCulture), h0 = int.Parse(args[2], CultureInfo.InvariantCulture);
+                int w = int.Parse(args[1], CultureInfo.InvariantCulture), h = int.Parse(args[2], CultureInfo.InvariantCulture);
                 // The grid size is the ceiling of size / 128. For example, a 300-pixel width gives
                 // (300 + 127) / 128 = 3 columns.
-                int gw0 = (w0 + 127) / 128, gh0 = (h0 + 127) / 128;
-                using (Bitmap blank = new Bitmap(w0, h0))
+                int gw = (w + 127) / 128, gh = (h + 127) / 128;
+                using (Bitmap blank = new Bitmap(w, h))
                 {
                     // An empty lookup and a starting ID of 35000 match the defaults used by
                     // --export.
                     int[,] ids = MapForm.AllocIds(blank,
-                        new Dictionary<long, int>(), 35000, gw0, gh0);
-                    byte[] nb = MapExport.BuildNmp(blank, ids, gw0, gh0, 0);
+                        new Dictionary<long, int>(), 35000, gw, gh);
+                    byte[] nb = MapExport.BuildNmp(blank, ids, gw, gh, 0);
                     File.WriteAllBytes(args[3], nb);
-                    File.WriteAllText(args[3] + ".txt", w0 + "x" + h0 + " grid " + gw0 + "x" + gh0 + " bytes " + nb.Length,
+                    File.WriteAllText(args[3] + ".txt", w + "x" + h + " grid " + gw + "x" + gh + " bytes " + nb.Length,
                         new UTF8Encoding(false));
                 }
                 Environment.Exit(0); return;
